@@ -1,7 +1,6 @@
 using BepInEx;
 using BepInEx.Bootstrap;
 using BepInEx.Configuration;
-using HG;
 using InLobbyConfig;
 using InLobbyConfig.Fields;
 using System.Runtime.CompilerServices;
@@ -17,7 +16,7 @@ namespace DroneRespawn
             {
                 // The plugin lookup runs once, and its result is cached for later calls.
                 if (_enabled == null)
-                    _enabled = Chainloader.PluginInfos.ContainsKey("com.ExampleAuthor.InLobbyConfig");
+                    _enabled = Chainloader.PluginInfos.ContainsKey("com.KingEnderBrine.InLobbyConfig");
 
                 return _enabled.Value;
             }
