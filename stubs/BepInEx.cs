@@ -65,7 +65,7 @@ namespace BepInEx
         {
             var metadata = GetType().GetCustomAttribute<BepInPlugin>();
             Logger = new ManualLogSource(metadata.Name);
-            Config = new ConfigFile(Path.Combine(Paths.ConfigPath, metadata.GUID + ".cfg"), true);
+            Config = new ConfigFile(Path.Combine(Paths.ConfigPath, metadata.GUID + ".cfg"), false);
         }
 
         protected ManualLogSource Logger { get; }

@@ -92,14 +92,13 @@ namespace EntityStates.Drone
 
         public virtual void OnImpactServer(Vector3 contactPoint) => On.EntityStates.Drone.DeathState.onImpactServer.Invoke(this, contactPoint);
 
+        // Leaves the broken drone where it hit, once.
         internal void OrigOnImpactServer(Vector3 contactPoint)
         {
-            if (!spawnedRepairObject)
-            {
-                spawnedRepairObject = true;
-                var card = LegacyResourcesAPI.Load<SpawnCard>("SpawnCards/InteractableSpawnCard/iscBroken" + BodyCatalog.GetBodyName(characterBody.bodyIndex).Replace("Body", ""));
-                if (card) card.DoSpawn(contactPoint, Quaternion.identity);
-            }
+            if (spawnedRepairObject) return;
+            spawnedRepairObject = true;
+            var card = LegacyResourcesAPI.Load<SpawnCard>("SpawnCards/InteractableSpawnCard/iscBroken" + BodyCatalog.GetBodyName(characterBody.bodyIndex).Replace("Body", ""));
+            if (card) card.DoSpawn(contactPoint, Quaternion.identity);
         }
 
         public override void OnExit() => On.EntityStates.Drone.DeathState.onExit.Invoke(this);

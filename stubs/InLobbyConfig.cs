@@ -10,6 +10,7 @@ namespace InLobbyConfig
     [BepInPlugin("com.KingEnderBrine.InLobbyConfig", "InLobbyConfig", "1.0.0")]
     public class InLobbyConfigPlugin : BaseUnityPlugin
     {
+        // The catalog is filled afresh by the mods loaded after this one.
         private void Awake() => ModConfigCatalog.entries.Clear();
     }
 
