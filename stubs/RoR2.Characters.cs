@@ -26,7 +26,7 @@ public class CharacterMaster : MonoBehaviour
     public bool destroyOnBodyDeath = true;
 
     private CharacterBody body;
-    private List<DeployableInfo> deployables = new();
+    private List<DeployableInfo> deployables;
 
     public Inventory inventory => GetComponent<Inventory>();
     public MinionOwnership minionOwnership => GetComponent<MinionOwnership>();
