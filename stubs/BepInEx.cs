@@ -190,8 +190,15 @@ namespace BepInEx.Configuration
         public override object BoxedValue
         {
             get => Value;
-            set => Value = (T)Convert.ChangeType(value, typeof(T), CultureInfo.InvariantCulture);
+            set => Value = Parse(value);
         }
+
+        /// <summary>
+        /// Takes the value saved in the file, without saving it again.
+        /// </summary>
+        internal void Load(string text) => value = Parse(text);
+
+        private static T Parse(object value) => (T)Convert.ChangeType(value, typeof(T), CultureInfo.InvariantCulture);
     }
 
     /// <summary>
@@ -232,7 +239,7 @@ namespace BepInEx.Configuration
 
             var entry = new ConfigEntry<T>(this, new ConfigDefinition(section, key), defaultValue, description);
             entries[(section, key)] = entry;
-            if (fileValues.TryGetValue((section, key), out var text)) entry.BoxedValue = text;
+            if (fileValues.TryGetValue((section, key), out var text)) entry.Load(text);
             Save();
             return entry;
         }

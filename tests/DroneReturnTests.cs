@@ -79,9 +79,7 @@ public class DroneReturnTests
     {
         Host.Start();
         var drone = Host.Summon("Drone1Master");
-        var body = drone.GetBody();
-        body.healthComponent.Suicide();
-        Host.StepUntil(() => !body, 10);
+        Host.Destroy(drone);
 
         var player = Host.Player;
         if (when == "owner gone") Object.Destroy(player.gameObject);
@@ -122,9 +120,7 @@ public class DroneReturnTests
         drone = Host.DroneOfKind(drone.masterIndex);
         Assert.Equal(drone.GetBody().GetComponent<Deployable>(), Host.Player.GetDeployables().Single(info => info.slot == DeployableSlot.EngiTurret).deployable);
 
-        var body = drone.GetBody();
-        body.healthComponent.Suicide();
-        Host.StepUntil(() => !body, 10);
+        Host.Destroy(drone);
         // The slot holds two.
         for (var i = 0; i < 2; i++)
             Host.Player.AddDeployable(Host.Summon("Drone1Master").GetBody().GetComponent<Deployable>(), DeployableSlot.EngiTurret);

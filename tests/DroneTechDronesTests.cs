@@ -21,12 +21,7 @@ public class DroneTechDronesTests
         drone.inventory.GiveItemPermanent(Host.Item("Syringe"), 2);
 
         player.TransformBody("CommandoBody");
-        if (drone)
-        {
-            var body = drone.GetBody();
-            body.healthComponent.Suicide();
-            Host.StepUntil(() => !body, 10);
-        }
+        if (drone) Host.Destroy(drone);
         return drone;
     }
 

@@ -70,14 +70,22 @@ internal static class Host
         CharacterMaster.readOnlyInstancesList.FirstOrDefault(master => master.masterIndex == kind && master.minionOwnership.ownerMaster == Player && master.GetBody());
 
     /// <summary>
+    /// Destroys the drone, and steps until its body has ended.
+    /// </summary>
+    public static void Destroy(CharacterMaster drone)
+    {
+        var body = drone.GetBody();
+        body.healthComponent.Suicide();
+        StepUntil(() => !body, 10);
+    }
+
+    /// <summary>
     /// Destroys the drone; how long after its body ended a drone of its kind came back, or null if none did within
     /// the seconds given.
     /// </summary>
     public static float? DestroyAndTimeReturn(CharacterMaster drone, float maxSeconds = 150)
     {
-        var body = drone.GetBody();
-        body.healthComponent.Suicide();
-        StepUntil(() => !body, 10);
+        Destroy(drone);
         var waited = StepUntil(() => DroneOfKind(drone.masterIndex), maxSeconds);
         return DroneOfKind(drone.masterIndex) ? waited : null;
     }
