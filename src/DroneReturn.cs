@@ -74,17 +74,17 @@ public static class DroneReturn
 
         // Noted on entering the death state, while the inventory is still intact. It only comes
         // back if the death state is later taken over.
-        if (Active && self.characterBody && Note(self.characterBody, ReturnTime(self)) is { } boxed) dyingDrones.Add(self, boxed);
+        if (Active && self.characterBody && Note(self.characterBody, ReturnTime(self)) is { } lostDrone) dyingDrones.Add(self, lostDrone);
     }
 
     private static void TurretDeathState_OnEnter(On.EntityStates.Turret1.DeathState.orig_OnEnter orig, EntityStates.Turret1.DeathState self)
     {
         orig(self);
 
-        if (Active && self.characterBody && Note(self.characterBody, ReturnTime(self)) is { } boxed)
+        if (Active && self.characterBody && Note(self.characterBody, ReturnTime(self)) is { } lostDrone)
         {
-            boxed.onGround = true;
-            dyingDrones.Add(self, boxed);
+            lostDrone.onGround = true;
+            dyingDrones.Add(self, lostDrone);
         }
     }
 
@@ -169,14 +169,14 @@ public static class DroneReturn
 
     private static bool TakeOver(EntityState self)
     {
-        if (!dyingDrones.TryGetValue(self, out var boxed)) return false;
+        if (!dyingDrones.TryGetValue(self, out var lostDrone)) return false;
 
         // Removed so that each death is added to lostDrones once.
         dyingDrones.Remove(self);
         // Counted from the takeover, not from the start of the death. E.g. fixedTime 300 + 80
         // seconds gives 380.
-        boxed.returnTime = Run.instance.fixedTime + boxed.returnSeconds;
-        lostDrones.Add(boxed);
+        lostDrone.returnTime = Run.instance.fixedTime + lostDrone.returnSeconds;
+        lostDrones.Add(lostDrone);
         return true;
     }
 
@@ -255,8 +255,8 @@ public static class DroneReturn
         if (newMaster == null) return;
 
         // Puts the drone back into the owner's slot it took before.
-        var body = lostDrone.slot.HasValue ? newMaster.GetBodyObject() : null;
-        var deployable = body ? body.GetComponent<Deployable>() : null;
+        var bodyObject = lostDrone.slot.HasValue ? newMaster.GetBodyObject() : null;
+        var deployable = bodyObject ? bodyObject.GetComponent<Deployable>() : null;
         if (deployable != null) lostDrone.owner.AddDeployable(deployable, lostDrone.slot.Value);
 
         foreach (var (itemIndex, count) in lostDrone.items)
