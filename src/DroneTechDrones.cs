@@ -24,21 +24,21 @@ namespace DroneRespawn
 		/// </summary>
 		static bool Active => NetworkServer.active && DroneRespawnPlugin.DroneTechDronesWait.Value;
 
-		static bool IsDroneTech(GameObject bodyPrefab) => (bool)bodyPrefab && bodyPrefab.GetComponent<RoR2.DroneTechRepairQueue>();
+		static bool IsDroneTech(GameObject bodyPrefab) => bodyPrefab && bodyPrefab.GetComponent<DroneTechRepairQueue>();
 		// Falls back to the current body prefab when no original one is set.
 		static GameObject OwnSurvivor(CharacterMaster owner) => owner.originalBodyPrefab ? owner.originalBodyPrefab : owner.bodyPrefab;
 		// Whether the owner is currently not a Drone Tech, but its own survivor is.
 		static bool IsDroneTechForLater(CharacterMaster owner)
 		{
 			var ownerBody = owner ? owner.GetBody() : null;
-			return ownerBody && !ownerBody.GetComponent<RoR2.DroneTechRepairQueue>() && IsDroneTech(OwnSurvivor(owner));
+			return ownerBody && !ownerBody.GetComponent<DroneTechRepairQueue>() && IsDroneTech(OwnSurvivor(owner));
 		}
 
 		static void DroneRepairMaster_SetOwnedByDroneTech(
 			On.RoR2.DroneRepairMaster.orig_SetOwnedByDroneTech orig, DroneRepairMaster self, bool ownedByDroneTech)
 		{
-			orig.Invoke(self, ownedByDroneTech);
-			if (!Active || !(bool)self.droneMaster || !(bool)self.ownerMaster)
+			orig(self, ownedByDroneTech);
+			if (!Active || !self.droneMaster || !self.ownerMaster)
 				return;
 			if (ownedByDroneTech) {
 				// The drone is returned only if it was waiting and has no body. Remove also clears
@@ -71,8 +71,7 @@ namespace DroneRespawn
 		static bool KeepsMaster(DTDroneDeathState deathState)
 		{
 			var droneMaster = deathState.characterBody ? deathState.characterBody.master : null;
-			DroneRepairMaster repairMaster;
-			if (!Active || !droneMaster || !droneMaster.TryGetComponent(out repairMaster) ||
+			if (!Active || !droneMaster || !droneMaster.TryGetComponent(out DroneRepairMaster repairMaster) ||
 				!IsDroneTechForLater(droneMaster.minionOwnership.ownerMaster))
 				return false;
 			// Drops entries whose masters were destroyed elsewhere, so the set does not hold dead
@@ -89,7 +88,7 @@ namespace DroneRespawn
 			if (KeepsMaster(self))
 				EntityState.Destroy(self.gameObject);
 			else
-				orig.Invoke(self);
+				orig(self);
 		}
 
 		static void DTDroneDeathState_OnImpactServer(On.EntityStates.Drone.DTDroneDeathState.orig_OnImpactServer orig, DTDroneDeathState self, Vector3 contactPoint)
@@ -100,7 +99,7 @@ namespace DroneRespawn
 				self.hasImpacted = true;
 				EntityState.Destroy(self.gameObject);
 			} else
-				orig.Invoke(self, contactPoint);
+				orig(self, contactPoint);
 		}
 	}
 }
