@@ -41,17 +41,17 @@ public static class DroneItems
         if (string.IsNullOrWhiteSpace(blacklistSource))
             return blacklist;
 
-        var names = new Dictionary<PickupIndex, int>();
+        var pickupCounts = new Dictionary<PickupIndex, int>();
         try
         {
-            ItemStringParser.ItemStringParser.ParseItemString(blacklistSource, names, Log.GetSource(), false, -1);
+            ItemStringParser.ItemStringParser.ParseItemString(blacklistSource, pickupCounts, Log.GetSource(), false, -1);
         }
         catch (Exception e)
         {
             Log.LogError($"Could not read the Drone Upgrade Station blacklist: {e.Message}");
         }
 
-        foreach (var (pickupIndex, count) in names)
+        foreach (var (pickupIndex, count) in pickupCounts)
             if (count > 0 && PickupCatalog.GetPickupDef(pickupIndex)?.itemIndex is { } item && item != ItemIndex.None) blacklist.Add(item);
         return blacklist;
     }
