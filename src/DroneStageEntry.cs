@@ -1,4 +1,7 @@
+using System.Collections.Generic;
 using RoR2;
+using RoR2.CharacterAI;
+using RoR2.Navigation;
 using UnityEngine;
 using UnityEngine.Networking;
 
@@ -39,12 +42,12 @@ public static class DroneStageEntry
                 rotation = spawnPoint.rotation;
 
                 // A node of the drone's own node graph near the players' spawn, fitting its hull.
-                var baseAI = master.GetComponent<RoR2.CharacterAI.BaseAI>();
+                var baseAI = master.GetComponent<BaseAI>();
                 var bodyPrefabBody = master.bodyPrefab ? master.bodyPrefab.GetComponent<CharacterBody>() : null;
                 var nodeGraph = baseAI && bodyPrefabBody ? baseAI.GetDesiredSpawnNodeGraph() : null;
                 if (nodeGraph)
                 {
-                    var nodes = new System.Collections.Generic.List<RoR2.Navigation.NodeGraph.NodeIndex>();
+                    var nodes = new List<NodeGraph.NodeIndex>();
                     // Nodes 10 to 100 units from the spawn point that fit the body's hull. The
                     // mask is one bit per hull class, e.g. class 1 gives mask 2.
                     nodeGraph.FindNodesInRange(position, 10, 100, (HullMask)(1 << (int)bodyPrefabBody.hullClassification), nodes);
